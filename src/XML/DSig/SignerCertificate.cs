@@ -1,0 +1,248 @@
+using System;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Runtime.InteropServices;
+using System.Security;
+
+using com.DraneBex.Security.CryptoAPI;
+using System.Security.Permissions;
+using System.Windows.Forms;
+
+namespace com.DraneBex.XML.DSig
+{
+	class SignerCertificate
+	{
+		public X509Certificate certificate;
+        IntPtr pCertContext = IntPtr.Zero;
+        IntPtr hCertStore = IntPtr.Zero;
+        bool certificateLoaded = false;
+        private string pasword;
+        private string LastErrorMessage;
+
+        public SignerCertificate()
+        {
+        }
+
+        public SignerCertificate(string pasword)
+        {
+            this.pasword = pasword;
+        }
+
+		~SignerCertificate()
+		{
+            CAPIFunctions.CertCloseStore(hCertStore, 0);
+		}
+
+        public string GetLastErrorMessage()
+        {
+            return LastErrorMessage;
+        }
+
+        public bool IsCertificateLoaded()
+        {
+            return certificateLoaded;
+        }
+
+        /// <summary>
+        /// Marks the certificate as loaded so CreateSignedXML skips the selection dialog.
+        /// </summary>
+        public void SetCertificateContext(IntPtr pCertContextToLoad)
+        {
+            pCertContext = pCertContextToLoad;
+            certificate = new X509Certificate(pCertContext);
+            certificateLoaded = true;
+        }
+
+        /// <summary>
+        /// The store handle stays in hCertStore so the finalizer can close it; the selected context
+        /// in pCertContext outlives the store.
+        /// </summary>
+        public bool ChooseCertificate(int hwnd, string title, string msg)
+        {
+            certificateLoaded = false;
+            hCertStore = CAPIFunctions.CertOpenSystemStore(0, "MY");
+            if (hCertStore == IntPtr.Zero)
+            {
+                LastErrorMessage = "CertOpenSystemStore - " + Marshal.GetLastWin32Error();
+                return false;
+            }
+            // When the user cancels the dialog it returns a null context, which is reported as a
+            // failure with the last Win32 error.
+            pCertContext = CAPIFunctions.CryptUIDlgSelectCertificateFromStore(hCertStore, (IntPtr)hwnd, title, msg, 16u, 0, IntPtr.Zero);
+            if (pCertContext == IntPtr.Zero)
+            {
+                LastErrorMessage = "CryptUIDlgSelectCertificateFromStore - " + Marshal.GetLastWin32Error();
+                return false;
+            }
+            certificate = new X509Certificate(pCertContext);
+            CAPIFunctions.CertCloseStore(hCertStore, 0);      
+            certificateLoaded = true;
+            return true;
+        }
+
+        [System.Security.SuppressUnmanagedCodeSecurity]
+        [System.Security.Permissions.SecurityPermissionAttribute(System.Security.Permissions.SecurityAction.Assert, Flags = SecurityPermissionFlag.SkipVerification)]    
+        	
+        public RSACryptoServiceProvider RSACryptoServiceProviderFromCertContext()
+		{
+            int certContextPropertySize = 0;
+            // The first call passes a null buffer so CryptoAPI only reports the size the
+            // key-provider info needs in certContextPropertySize.
+            int getProperty = CAPIFunctions.CertGetCertificateContextProperty(pCertContext, CAPIFunctions.CERT_KEY_PROV_INFO_PROP_ID, (System.IntPtr)0, ref certContextPropertySize);
+            if (getProperty==0)
+			{
+                LastErrorMessage = "CertGetCertificateContextProperty failed - " + Marshal.GetLastWin32Error();
+                certContextPropertySize = 4;
+                IntPtr pEmpty = Marshal.AllocHGlobal(new IntPtr(certContextPropertySize));
+                getProperty = CAPIFunctions.CertGetCertificateContextProperty(pCertContext, CAPIFunctions.CERT_KEY_PROV_INFO_PROP_ID, pEmpty, ref certContextPropertySize);
+                if (getProperty == 0)
+                    LastErrorMessage = "CertGetCertificateContextProperty - " + Marshal.GetLastWin32Error();
+				return null;
+			}
+
+            // A zero size here leaves no provider info to read, so the method falls through to
+            // return null.
+            if (certContextPropertySize != 0)
+			{
+			    IntPtr pInfoMem = Marshal.AllocHGlobal(certContextPropertySize);
+                getProperty = CAPIFunctions.CertGetCertificateContextProperty(pCertContext, CAPIFunctions.CERT_KEY_PROV_INFO_PROP_ID, pInfoMem, ref certContextPropertySize);
+                if (getProperty==0)
+				{
+                    LastErrorMessage = "CertGetCertificateContextProperty - " + Marshal.GetLastWin32Error();
+                    Marshal.FreeHGlobal(pInfoMem);
+					return null;
+				}
+				else
+				{
+                    // These offsets read a CRYPT_KEY_PROV_INFO with 4-byte pointers: container
+                    // name at 0, provider name at 4, provider type at 8. They hold only in a
+                    // 32-bit process.
+                    int provType = Marshal.ReadInt32(pInfoMem + 8);
+                    String providerName = Marshal.PtrToStringUni(new IntPtr(Marshal.ReadInt32(pInfoMem + 4)));
+                    String containerName = Marshal.PtrToStringUni(new IntPtr(Marshal.ReadInt32(pInfoMem)));
+
+                    CspParameters cspInfo = new CspParameters(provType, providerName, containerName);
+                    Marshal.FreeHGlobal(pInfoMem);
+                    // The key stays inside its provider; RSACryptoServiceProvider signs through
+                    // the container and never needs to export it.
+                    cspInfo.Flags = CspProviderFlags.UseNonExportableKey;
+					// When a PIN was given it is handed to the provider as the key password, so no
+					// PIN prompt is raised for the container.
+					if(pasword !=null)
+					{
+                        cspInfo.KeyPassword = new System.Security.SecureString();
+                        Array.ForEach(pasword.ToCharArray(), cspInfo.KeyPassword.AppendChar);
+					}
+                    // On success the finally block still disposes KeyPassword before the caller
+                    // uses the returned provider.
+                    try
+                    {
+                        return new RSACryptoServiceProvider(cspInfo);
+                    }
+                    catch (Exception ex)
+                    {
+                        if (cspInfo.KeyPassword!=null)
+                        {
+                          cspInfo.KeyPassword.Dispose();
+                        }
+                        LastErrorMessage = ex.Message + "\r\n" + ex.StackTrace;
+                        MessageBox.Show(LastErrorMessage, "RSACryptoServiceProvider");
+                    }
+                    finally
+                    { 
+                        if (cspInfo.KeyPassword != null)
+                        {
+                            cspInfo.KeyPassword.Dispose();
+                        }
+                    }
+
+				}
+
+			}
+			return null;
+		}
+
+
+
+        /// <summary>
+        /// Builds a public-only RSA key from the certificate through a temporary CryptoAPI context;
+        /// returns null on any failure, with the step named in LastErrorMessage.
+        /// </summary>
+        public RSACryptoServiceProvider GetPublicKeyFromX509Certificate(X509Certificate x509)
+        {
+            RSACryptoServiceProvider key = null;
+            uint hProv = 0;
+            IntPtr data = IntPtr.Zero;
+            IntPtr pinfo = IntPtr.Zero;
+            data = (IntPtr)Crypt32.CertCreateCertificateContext(Crypt32.X509_ASN_ENCODING | Crypt32.PKCS_7_ASN_ENCODING, x509.GetRawCertData(), x509.GetRawCertData().Length);
+            if (data == IntPtr.Zero)
+            {
+                LastErrorMessage = "CertCreateCertificateContext failed: " + Marshal.GetLastWin32Error();
+            }
+            else if (!Crypt32.CryptAcquireContext(ref hProv, null, null, Crypt32.PROV_RSA_FULL, 0) && !Crypt32.CryptAcquireContext(ref hProv, null, null, Crypt32.PROV_RSA_FULL, Crypt32.CRYPT_NEWKEYSET))
+            {
+                LastErrorMessage = "CryptAcquireContext failed: " + Marshal.GetLastWin32Error();
+            }
+            else
+            {
+                // The pointer reads and the fixed offsets 12 and 56 assume a 32-bit layout of
+                // CERT_CONTEXT and CERT_INFO.
+                IntPtr pPublicKeyInfo = (IntPtr)Marshal.ReadInt32(data, 12/*offsetof(CERT_CONTEXT, pCertInfo)*/);
+                IntPtr pSubjectPublicKeyInfo = (IntPtr)pPublicKeyInfo.ToInt32() + 56/*offsetof(CERT_INFO, SubjectPublicKeyInfo*/;
+                uint hKey = 0;
+                if (!Crypt32.CryptImportPublicKeyInfo(hProv, Crypt32.X509_ASN_ENCODING, pSubjectPublicKeyInfo, ref hKey))
+                {
+                    LastErrorMessage = "CryptImportPublicKeyInfoEx failed: " + Marshal.GetLastWin32Error();
+                }
+                else
+                {
+                    uint blobsize = 0;
+                    // With a zero buffer address the call only writes the needed size into
+                    // blobsize; the second call fills the buffer.
+                    if (!Crypt32.CryptExportKey(hKey, 0, Crypt32.PUBLICKEYBLOB, 0, 0, ref blobsize))
+                    {
+                        LastErrorMessage = "CryptExportKey failed: " + Marshal.GetLastWin32Error();
+                    }
+                    else
+                    {
+                        pinfo = Marshal.AllocHGlobal((int)blobsize);
+                        if (!Crypt32.CryptExportKey(hKey, 0, Crypt32.PUBLICKEYBLOB, 0, (uint)pinfo.ToInt32(), ref blobsize))
+                        {
+                            LastErrorMessage = "CryptExportKey failed: " + Marshal.GetLastWin32Error();
+                        }
+                        else
+                        {
+                            // A PUBLICKEYBLOB is an 8-byte BLOBHEADER, then RSAPUBKEY with magic
+                            // at 8, bit length at 12 and exponent at 16, then the modulus from 20.
+                            // The numbers are little-endian, while RSAParameters wants big-endian,
+                            // hence the reversals.
+                            byte[] exp = new byte[4];
+                            Marshal.Copy((IntPtr)(pinfo.ToInt32() + 16), exp, 0, 4);
+                            Array.Reverse(exp);
+                            int bitlen = Marshal.ReadInt32(pinfo, 12);
+                            // For a 2048-bit key, bitlen is 2048 and the modulus is 256 bytes.
+                            byte[] mod = new byte[bitlen / 8];
+                            Marshal.Copy((IntPtr)(pinfo.ToInt32() + 20), mod, 0, bitlen / 8);
+                            Array.Reverse(mod);
+                            RSAParameters rsaparam; 
+                            rsaparam = new RSAParameters();
+                            rsaparam.Exponent = exp;
+                            rsaparam.Modulus = mod;
+                            key = new RSACryptoServiceProvider();
+                            key.ImportParameters(rsaparam);
+				}
+			}
+		}
+		}
+            // Cleanup runs on every path; each handle is released only if it was obtained.
+            if (data != IntPtr.Zero)
+                Crypt32.CertFreeCertificateContext(data.ToInt32());
+            if (hProv != 0)
+                Crypt32.CryptReleaseContext(hProv, 0);
+            if (pinfo != IntPtr.Zero)
+                Marshal.FreeHGlobal(pinfo);
+            return key;
+        }
+	}
+
+}
