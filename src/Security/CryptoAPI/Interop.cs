@@ -45,7 +45,7 @@ namespace com.DraneBex.Security.CryptoAPI
     {
         /// <summary>
         /// Field order must match the native struct. GetCSPName reads pwszProvName as the second
-        /// pointer, at offset 4.
+        /// pointer, at offset IntPtr.Size.
         /// </summary>
         [MarshalAs(UnmanagedType.LPWStr)]
         public  string pwszContainerName;
