@@ -343,7 +343,7 @@ namespace com.DraneBex.XML.DSig
             string pszProvInfo="";
             uint dataSize = 0;
             uint tmpDataSize = 0;
-            bool result = Crypt32.CertGetCertificateContextProperty(pCertContext.ToInt32(), 
+            bool result = Crypt32.CertGetCertificateContextProperty(pCertContext, 
                 CryptoAPIConstants.CERT_KEY_PROV_INFO_PROP_ID, 
                 IntPtr.Zero, ref dataSize);      
 
@@ -353,7 +353,7 @@ namespace com.DraneBex.XML.DSig
                 dataSize = 4;
                 // Allocate memory.
                 IntPtr pvDataInit = Marshal.AllocHGlobal(new IntPtr(dataSize));
-                result = Crypt32.CertGetCertificateContextProperty(pCertContext.ToInt32(), 
+                result = Crypt32.CertGetCertificateContextProperty(pCertContext, 
                     CryptoAPIConstants.CERT_KEY_PROV_INFO_PROP_ID, 
                     pvDataInit, 
                     ref dataSize);
@@ -367,7 +367,7 @@ namespace com.DraneBex.XML.DSig
                 IntPtr pvData = Marshal.AllocHGlobal((int)dataSize);
                 // Call CertGetCertificateContextProperty a second time to 
                 // obtain the provider info;
-                result = Crypt32.CertGetCertificateContextProperty(pCertContext.ToInt32(),
+                result = Crypt32.CertGetCertificateContextProperty(pCertContext,
                     CryptoAPIConstants.CERT_KEY_PROV_INFO_PROP_ID, 
                     pvData, 
                     ref dataSize);
@@ -378,9 +378,8 @@ namespace com.DraneBex.XML.DSig
                 }
                 else
                 {
-                    // pwszProvName is the second field of CRYPT_KEY_PROV_INFO. Offset 4 is the
-                    // size of one pointer in a 32-bit process.
-                    pszProvInfo = Marshal.PtrToStringUni((IntPtr)Marshal.ReadInt32((IntPtr)((int)pvData + 4)));
+                    // pwszProvName is the second field of CRYPT_KEY_PROV_INFO, one pointer in.
+                    pszProvInfo = Marshal.PtrToStringUni(Marshal.ReadIntPtr(pvData, IntPtr.Size));
                 }
             }
             return pszProvInfo;
@@ -389,15 +388,15 @@ namespace com.DraneBex.XML.DSig
 
 
         /// <summary>
-        /// Each item's Tag holds a duplicated certificate context boxed as uint. The other handlers
+        /// Each item's Tag holds a duplicated certificate context boxed as IntPtr. The other handlers
         /// unbox it with that exact type.
         /// </summary>
         private void EnumCertificatesInStore(string StoreName)
         {
             listViewCertificates.Items.Clear();
             // Open the desired store.
-            uint storeHandle = Crypt32.CertOpenSystemStore(0, StoreName);
-            if(storeHandle == 0)
+            IntPtr storeHandle = CAPIFunctions.CertOpenSystemStore(IntPtr.Zero, StoreName);
+            if(storeHandle == IntPtr.Zero)
             {
                 MessageBox.Show("CertOpenSystemStore failed: " + Marshal.GetLastWin32Error().ToString());
                 return;
@@ -407,15 +406,15 @@ namespace com.DraneBex.XML.DSig
             // This only reports certificates that exist, not those that may
             // be at a lower level.
             //
-            uint certHandle = Crypt32.CertEnumCertificatesInStore(storeHandle, 0);
+            IntPtr certHandle = Crypt32.CertEnumCertificatesInStore(storeHandle, IntPtr.Zero);
             string CACommonName;
             string CertCommonName;
             ListViewItem item1;
             X509Certificate x509;
-            while (certHandle != 0)
+            while (certHandle != IntPtr.Zero)
             {
                 // Convert the void memory pointer to a X509Certificate object. 
-                x509 = new X509Certificate((IntPtr)certHandle);
+                x509 = SignerCertificate.CertificateFromContext(certHandle);
                 // The subject's CN fills the first column and the issuer's CN the second, matching
                 // the headers.
                 CACommonName = GetCertificateProperty("CN=", x509.Subject);
@@ -526,9 +525,9 @@ namespace com.DraneBex.XML.DSig
             string ErrorString = "";
 
             // Get selected certificate
-            uint CertContext = (uint)listViewCertificates.SelectedItems[0].Tag;
+            IntPtr CertContext = (IntPtr)listViewCertificates.SelectedItems[0].Tag;
             // Set the certificate to DSigHandler
-            dSig.SetCertificateContext((IntPtr)(int)CertContext);
+            dSig.SetCertificateContext(CertContext);
 
             if(cmd.InFile != null && cmd.OutFile != null)
             {
@@ -606,8 +605,8 @@ namespace com.DraneBex.XML.DSig
             if(listViewCertificates.SelectedItems.Count > 0)
             {
                 string AlgorithmName;
-                uint CertContext = (uint)listViewCertificates.SelectedItems[0].Tag;
-                AlgorithmName = GetCSPName((IntPtr)(long)CertContext);
+                IntPtr CertContext = (IntPtr)listViewCertificates.SelectedItems[0].Tag;
+                AlgorithmName = GetCSPName(CertContext);
                 if(AlgorithmName != "")
                 {
                     string imagePath;
@@ -628,10 +627,10 @@ namespace com.DraneBex.XML.DSig
             if(listViewCertificates.SelectedItems.Count > 0)
             {
                 // Get Cert Context
-                uint CertContext = (uint)listViewCertificates.SelectedItems[0].Tag;
+                IntPtr CertContext = (IntPtr)listViewCertificates.SelectedItems[0].Tag;
                 // Call dialog to see cert chain
                 CAPIFunctions.CryptUIDlgViewContext(CryptoAPIConstants.CERT_STORE_CERTIFICATE_CONTEXT,
-                    (IntPtr)(long)CertContext,
+                    CertContext,
                     this.Handle,
                     "Описание на сертификата",
                     0,

@@ -49,8 +49,19 @@ namespace com.DraneBex.XML.DSig
         public void SetCertificateContext(IntPtr pCertContextToLoad)
         {
             pCertContext = pCertContextToLoad;
-            certificate = new X509Certificate(pCertContext);
+            certificate = CertificateFromContext(pCertContext);
             certificateLoaded = true;
+        }
+
+        /// <summary>
+        /// Builds the certificate from the context's encoded bytes.
+        /// </summary>
+        public static X509Certificate CertificateFromContext(IntPtr pCertContext)
+        {
+            CertificateContext context = (CertificateContext)Marshal.PtrToStructure(pCertContext, typeof(CertificateContext));
+            byte[] encoded = new byte[context.cbCertEncoded];
+            Marshal.Copy(context.pbCertEncoded, encoded, 0, encoded.Length);
+            return new X509Certificate(encoded);
         }
 
         /// <summary>
@@ -60,7 +71,7 @@ namespace com.DraneBex.XML.DSig
         public bool ChooseCertificate(int hwnd, string title, string msg)
         {
             certificateLoaded = false;
-            hCertStore = CAPIFunctions.CertOpenSystemStore(0, "MY");
+            hCertStore = CAPIFunctions.CertOpenSystemStore(IntPtr.Zero, "MY");
             if (hCertStore == IntPtr.Zero)
             {
                 LastErrorMessage = "CertOpenSystemStore - " + Marshal.GetLastWin32Error();
@@ -74,7 +85,7 @@ namespace com.DraneBex.XML.DSig
                 LastErrorMessage = "CryptUIDlgSelectCertificateFromStore - " + Marshal.GetLastWin32Error();
                 return false;
             }
-            certificate = new X509Certificate(pCertContext);
+            certificate = CertificateFromContext(pCertContext);
             CAPIFunctions.CertCloseStore(hCertStore, 0);      
             certificateLoaded = true;
             return true;
@@ -114,12 +125,10 @@ namespace com.DraneBex.XML.DSig
 				}
 				else
 				{
-                    // These offsets read a CRYPT_KEY_PROV_INFO with 4-byte pointers: container
-                    // name at 0, provider name at 4, provider type at 8. They hold only in a
-                    // 32-bit process.
-                    int provType = Marshal.ReadInt32(pInfoMem + 8);
-                    String providerName = Marshal.PtrToStringUni(new IntPtr(Marshal.ReadInt32(pInfoMem + 4)));
-                    String containerName = Marshal.PtrToStringUni(new IntPtr(Marshal.ReadInt32(pInfoMem)));
+                    CRYPT_KEY_PROV_INFO provInfo = (CRYPT_KEY_PROV_INFO)Marshal.PtrToStructure(pInfoMem, typeof(CRYPT_KEY_PROV_INFO));
+                    int provType = provInfo.dwProvType;
+                    String providerName = provInfo.pwszProvName;
+                    String containerName = provInfo.pwszContainerName;
 
                     CspParameters cspInfo = new CspParameters(provType, providerName, containerName);
                     Marshal.FreeHGlobal(pInfoMem);
@@ -171,7 +180,7 @@ namespace com.DraneBex.XML.DSig
         public RSACryptoServiceProvider GetPublicKeyFromX509Certificate(X509Certificate x509)
         {
             RSACryptoServiceProvider key = null;
-            uint hProv = 0;
+            IntPtr hProv = IntPtr.Zero;
             IntPtr data = IntPtr.Zero;
             IntPtr pinfo = IntPtr.Zero;
             data = (IntPtr)Crypt32.CertCreateCertificateContext(Crypt32.X509_ASN_ENCODING | Crypt32.PKCS_7_ASN_ENCODING, x509.GetRawCertData(), x509.GetRawCertData().Length);
@@ -185,11 +194,10 @@ namespace com.DraneBex.XML.DSig
             }
             else
             {
-                // The pointer reads and the fixed offsets 12 and 56 assume a 32-bit layout of
-                // CERT_CONTEXT and CERT_INFO.
-                IntPtr pPublicKeyInfo = (IntPtr)Marshal.ReadInt32(data, 12/*offsetof(CERT_CONTEXT, pCertInfo)*/);
-                IntPtr pSubjectPublicKeyInfo = (IntPtr)pPublicKeyInfo.ToInt32() + 56/*offsetof(CERT_INFO, SubjectPublicKeyInfo*/;
-                uint hKey = 0;
+                IntPtr pPublicKeyInfo = ((CertificateContext)Marshal.PtrToStructure(data, typeof(CertificateContext))).pCertInfo;
+                // offsetof(CERT_INFO, SubjectPublicKeyInfo): 56 with 4-byte pointers, 96 with 8-byte ones.
+                IntPtr pSubjectPublicKeyInfo = pPublicKeyInfo + (IntPtr.Size == 8 ? 96 : 56);
+                IntPtr hKey = IntPtr.Zero;
                 if (!Crypt32.CryptImportPublicKeyInfo(hProv, Crypt32.X509_ASN_ENCODING, pSubjectPublicKeyInfo, ref hKey))
                 {
                     LastErrorMessage = "CryptImportPublicKeyInfoEx failed: " + Marshal.GetLastWin32Error();
@@ -199,14 +207,14 @@ namespace com.DraneBex.XML.DSig
                     uint blobsize = 0;
                     // With a zero buffer address the call only writes the needed size into
                     // blobsize; the second call fills the buffer.
-                    if (!Crypt32.CryptExportKey(hKey, 0, Crypt32.PUBLICKEYBLOB, 0, 0, ref blobsize))
+                    if (!Crypt32.CryptExportKey(hKey, IntPtr.Zero, Crypt32.PUBLICKEYBLOB, 0, IntPtr.Zero, ref blobsize))
                     {
                         LastErrorMessage = "CryptExportKey failed: " + Marshal.GetLastWin32Error();
                     }
                     else
                     {
                         pinfo = Marshal.AllocHGlobal((int)blobsize);
-                        if (!Crypt32.CryptExportKey(hKey, 0, Crypt32.PUBLICKEYBLOB, 0, (uint)pinfo.ToInt32(), ref blobsize))
+                        if (!Crypt32.CryptExportKey(hKey, IntPtr.Zero, Crypt32.PUBLICKEYBLOB, 0, pinfo, ref blobsize))
                         {
                             LastErrorMessage = "CryptExportKey failed: " + Marshal.GetLastWin32Error();
                         }
@@ -217,12 +225,12 @@ namespace com.DraneBex.XML.DSig
                             // The numbers are little-endian, while RSAParameters wants big-endian,
                             // hence the reversals.
                             byte[] exp = new byte[4];
-                            Marshal.Copy((IntPtr)(pinfo.ToInt32() + 16), exp, 0, 4);
+                            Marshal.Copy(pinfo + 16, exp, 0, 4);
                             Array.Reverse(exp);
                             int bitlen = Marshal.ReadInt32(pinfo, 12);
                             // For a 2048-bit key, bitlen is 2048 and the modulus is 256 bytes.
                             byte[] mod = new byte[bitlen / 8];
-                            Marshal.Copy((IntPtr)(pinfo.ToInt32() + 20), mod, 0, bitlen / 8);
+                            Marshal.Copy(pinfo + 20, mod, 0, bitlen / 8);
                             Array.Reverse(mod);
                             RSAParameters rsaparam; 
                             rsaparam = new RSAParameters();
@@ -236,8 +244,8 @@ namespace com.DraneBex.XML.DSig
 		}
             // Cleanup runs on every path; each handle is released only if it was obtained.
             if (data != IntPtr.Zero)
-                Crypt32.CertFreeCertificateContext(data.ToInt32());
-            if (hProv != 0)
+                Crypt32.CertFreeCertificateContext(data);
+            if (hProv != IntPtr.Zero)
                 Crypt32.CryptReleaseContext(hProv, 0);
             if (pinfo != IntPtr.Zero)
                 Marshal.FreeHGlobal(pinfo);
