@@ -570,6 +570,11 @@ namespace com.DraneBex.XML.DSig
                         this.WriteXMLString(signedXMLContent, outPath);
                     }
                 }
+                else
+                {
+                    // LoadRequestFiles has set -300 and closed the form.
+                    return;
+                }
             }
             result = 0;
             this.Close();
