@@ -48,7 +48,7 @@ namespace com.DraneBex.XML.DSig
 
         public void SetPin(string password)
         {
-
+            certificateContainer.SetPin(password);
         }
 
         /// <summary>

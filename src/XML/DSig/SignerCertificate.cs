@@ -28,6 +28,11 @@ namespace com.DraneBex.XML.DSig
             this.pasword = pasword;
         }
 
+        public void SetPin(string pasword)
+        {
+            this.pasword = pasword;
+        }
+
 		~SignerCertificate()
 		{
             CAPIFunctions.CertCloseStore(hCertStore, 0);
