@@ -10,7 +10,8 @@ namespace DSig.Tests
         {
             Run run = Support.Program("show", "-if=a.xml", "-of=b.xml");
 
-            Assert.Equal(0, run.ExitCode);
+            // Closing the window other than by Cancel signs nothing either.
+            Assert.Equal(1, run.ExitCode);
             // An icon that did not load would show its error in a message box.
             Assert.DoesNotContain("box:", run.Output);
             Assert.Contains("title: Избор на сертификат", run.Output);

@@ -106,7 +106,7 @@ namespace DSig.Tests
         {
             Run run = Support.Program("sign", "-if=a.xml", "-of=b.xml");
 
-            Assert.Equal(0, run.ExitCode);
+            Assert.Equal(1, run.ExitCode);
             Assert.Contains("box: Грешка | Моля изберете сертификат.", run.Output);
             Assert.Contains("open: True", run.Output);
         }

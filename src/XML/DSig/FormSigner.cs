@@ -23,8 +23,8 @@ namespace com.DraneBex.XML.DSig
         private CmdParams cmd;
         // Args
         private string[] args;
-        // return code
-        private static int result;
+        // return code; closing the window without signing counts as cancelled
+        private static int result = 1;
         private System.Windows.Forms.ListView listViewCertificates;
         private System.Windows.Forms.ColumnHeader columnHeader1;
         private System.Windows.Forms.ColumnHeader columnHeader2;
