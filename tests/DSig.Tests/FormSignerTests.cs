@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Microsoft.Win32;
 using Xunit;
 
@@ -31,6 +33,27 @@ namespace DSig.Tests
 
             string status = "status: " + provider + " ( " + imagePath + " )\n";
             Assert.Contains(status + status + "status: \n", run.Output);
+        }
+
+        [Fact]
+        public void SelectionShowsAProviderMissingFromTheRegistryByName()
+        {
+            string store = Support.NewFolder();
+            Directory.CreateDirectory(store + "MY");
+            File.Copy(Support.StoreCertificateFile("alice"), store + "MY/alice.cer");
+            File.WriteAllText(store + "MY/alice.prov", "alice\nUnregistered Provider\n1\n");
+            string defaultStore = Environment.GetEnvironmentVariable("CRYPTOAPI_STORE");
+            Environment.SetEnvironmentVariable("CRYPTOAPI_STORE", store);
+            try
+            {
+                Run run = Support.Program("status", "-if=a.xml", "-of=b.xml");
+
+                Assert.Contains("status: Unregistered Provider\nopen: True", run.Output);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("CRYPTOAPI_STORE", defaultStore);
+            }
         }
 
         [Fact]

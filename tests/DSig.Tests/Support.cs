@@ -67,9 +67,14 @@ namespace DSig.Tests
             return folder + "/";
         }
 
+        public static string StoreCertificateFile(string name)
+        {
+            return Path.Combine(Environment.GetEnvironmentVariable("CRYPTOAPI_STORE"), "MY", name + ".cer");
+        }
+
         public static X509Certificate2 StoreCertificate(string name)
         {
-            return new X509Certificate2(Path.Combine(Environment.GetEnvironmentVariable("CRYPTOAPI_STORE"), "MY", name + ".cer"));
+            return new X509Certificate2(StoreCertificateFile(name));
         }
 
         /// <summary>

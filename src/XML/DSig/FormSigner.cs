@@ -617,8 +617,12 @@ namespace com.DraneBex.XML.DSig
                     string imagePath;
                     RegistryKey LocalMachine = Registry.LocalMachine;
                     RegistryKey rKey =  LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography\Defaults\Provider\" + AlgorithmName);
-                    imagePath = (string)rKey.GetValue("Image Path");
-                    AlgorithmName += " ( " + imagePath + " )";
+                    if(rKey != null)
+                    {
+                        imagePath = (string)rKey.GetValue("Image Path");
+                        rKey.Close();
+                        AlgorithmName += " ( " + imagePath + " )";
+                    }
                 }
                 statusBar1.Panels[0].Text = AlgorithmName;
             }
