@@ -70,8 +70,8 @@ namespace com.DraneBex.XML.DSig
         }
 
         /// <summary>
-        /// The store handle stays in hCertStore so the finalizer can close it; the selected context
-        /// in pCertContext outlives the store.
+        /// When no certificate is chosen the store handle stays in hCertStore so the finalizer can
+        /// close it; otherwise it is closed here. The selected context in pCertContext outlives the store.
         /// </summary>
         public bool ChooseCertificate(int hwnd, string title, string msg)
         {
@@ -92,6 +92,7 @@ namespace com.DraneBex.XML.DSig
             }
             certificate = CertificateFromContext(pCertContext);
             CAPIFunctions.CertCloseStore(hCertStore, 0);      
+            hCertStore = IntPtr.Zero;
             certificateLoaded = true;
             return true;
         }
