@@ -357,6 +357,7 @@ namespace com.DraneBex.XML.DSig
                     CryptoAPIConstants.CERT_KEY_PROV_INFO_PROP_ID, 
                     pvDataInit, 
                     ref dataSize);
+                Marshal.FreeHGlobal(pvDataInit);
                 return pszProvInfo;
             }
             else if(dataSize!=0)
@@ -380,6 +381,7 @@ namespace com.DraneBex.XML.DSig
                 {
                     // pwszProvName is the second field of CRYPT_KEY_PROV_INFO, one pointer in.
                     pszProvInfo = Marshal.PtrToStringUni(Marshal.ReadIntPtr(pvData, IntPtr.Size));
+                    Marshal.FreeHGlobal(pvData);
                 }
             }
             return pszProvInfo;

@@ -114,6 +114,7 @@ namespace com.DraneBex.XML.DSig
                 getProperty = CAPIFunctions.CertGetCertificateContextProperty(pCertContext, CAPIFunctions.CERT_KEY_PROV_INFO_PROP_ID, pEmpty, ref certContextPropertySize);
                 if (getProperty == 0)
                     LastErrorMessage = "CertGetCertificateContextProperty - " + Marshal.GetLastWin32Error();
+                Marshal.FreeHGlobal(pEmpty);
 				return null;
 			}
 
