@@ -409,8 +409,8 @@ namespace com.DraneBex.XML.DSig
             // be at a lower level.
             //
             IntPtr certHandle = Crypt32.CertEnumCertificatesInStore(storeHandle, IntPtr.Zero);
-            string CACommonName;
-            string CertCommonName;
+            string SubjectCommonName;
+            string IssuerCommonName;
             ListViewItem item1;
             X509Certificate x509;
             while (certHandle != IntPtr.Zero)
@@ -419,10 +419,10 @@ namespace com.DraneBex.XML.DSig
                 x509 = SignerCertificate.CertificateFromContext(certHandle);
                 // The subject's CN fills the first column and the issuer's CN the second, matching
                 // the headers.
-                CACommonName = GetCertificateProperty("CN=", x509.Subject);
-                CertCommonName = GetCertificateProperty("CN=", x509.Issuer);
-                item1 = listViewCertificates.Items.Add(CACommonName);
-                item1.SubItems.Add(CertCommonName);
+                SubjectCommonName = GetCertificateProperty("CN=", x509.Subject);
+                IssuerCommonName = GetCertificateProperty("CN=", x509.Issuer);
+                item1 = listViewCertificates.Items.Add(SubjectCommonName);
+                item1.SubItems.Add(IssuerCommonName);
                 // Duplicate and Store Certificate Context
                 item1.Tag = Crypt32.CertDuplicateCertificateContext(certHandle);
                 // Get Next
