@@ -340,25 +340,25 @@ namespace com.DraneBex.XML.DSig
         /// </summary>
         private string GetCSPName(IntPtr pCertContext)
         {
-            string pszProvInfo="";
+            string provName="";
             uint dataSize = 0;
             uint tmpDataSize = 0;
-            bool result = Crypt32.CertGetCertificateContextProperty(pCertContext, 
+            bool gotProperty = Crypt32.CertGetCertificateContextProperty(pCertContext, 
                 CryptoAPIConstants.CERT_KEY_PROV_INFO_PROP_ID, 
                 IntPtr.Zero, ref dataSize);      
 
-            if(!result)
+            if(!gotProperty)
             {
                 // Just return
                 dataSize = 4;
                 // Allocate memory.
                 IntPtr pvDataInit = Marshal.AllocHGlobal(new IntPtr(dataSize));
-                result = Crypt32.CertGetCertificateContextProperty(pCertContext, 
+                gotProperty = Crypt32.CertGetCertificateContextProperty(pCertContext, 
                     CryptoAPIConstants.CERT_KEY_PROV_INFO_PROP_ID, 
                     pvDataInit, 
                     ref dataSize);
                 Marshal.FreeHGlobal(pvDataInit);
-                return pszProvInfo;
+                return provName;
             }
             else if(dataSize!=0)
             {
@@ -368,23 +368,23 @@ namespace com.DraneBex.XML.DSig
                 IntPtr pvData = Marshal.AllocHGlobal((int)dataSize);
                 // Call CertGetCertificateContextProperty a second time to 
                 // obtain the provider info;
-                result = Crypt32.CertGetCertificateContextProperty(pCertContext,
+                gotProperty = Crypt32.CertGetCertificateContextProperty(pCertContext,
                     CryptoAPIConstants.CERT_KEY_PROV_INFO_PROP_ID, 
                     pvData, 
                     ref dataSize);
 
-                if(!result)
+                if(!gotProperty)
                 {
                     Marshal.FreeHGlobal(pvData);
                 }
                 else
                 {
                     // pwszProvName is the second field of CRYPT_KEY_PROV_INFO, one pointer in.
-                    pszProvInfo = Marshal.PtrToStringUni(Marshal.ReadIntPtr(pvData, IntPtr.Size));
+                    provName = Marshal.PtrToStringUni(Marshal.ReadIntPtr(pvData, IntPtr.Size));
                     Marshal.FreeHGlobal(pvData);
                 }
             }
-            return pszProvInfo;
+            return provName;
         }
 
 
@@ -611,22 +611,22 @@ namespace com.DraneBex.XML.DSig
             // Calculate CSP and Show it...
             if(listViewCertificates.SelectedItems.Count > 0)
             {
-                string AlgorithmName;
+                string ProviderName;
                 IntPtr CertContext = (IntPtr)listViewCertificates.SelectedItems[0].Tag;
-                AlgorithmName = GetCSPName(CertContext);
-                if(AlgorithmName != "")
+                ProviderName = GetCSPName(CertContext);
+                if(ProviderName != "")
                 {
                     string imagePath;
                     RegistryKey LocalMachine = Registry.LocalMachine;
-                    RegistryKey rKey =  LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography\Defaults\Provider\" + AlgorithmName);
+                    RegistryKey rKey =  LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography\Defaults\Provider\" + ProviderName);
                     if(rKey != null)
                     {
                         imagePath = (string)rKey.GetValue("Image Path");
                         rKey.Close();
-                        AlgorithmName += " ( " + imagePath + " )";
+                        ProviderName += " ( " + imagePath + " )";
                     }
                 }
-                statusBar1.Panels[0].Text = AlgorithmName;
+                statusBar1.Panels[0].Text = ProviderName;
             }
         }
 
