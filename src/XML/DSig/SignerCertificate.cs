@@ -188,10 +188,10 @@ namespace com.DraneBex.XML.DSig
         {
             RSACryptoServiceProvider key = null;
             IntPtr hProv = IntPtr.Zero;
-            IntPtr data = IntPtr.Zero;
-            IntPtr pinfo = IntPtr.Zero;
-            data = (IntPtr)Crypt32.CertCreateCertificateContext(Crypt32.X509_ASN_ENCODING | Crypt32.PKCS_7_ASN_ENCODING, x509.GetRawCertData(), x509.GetRawCertData().Length);
-            if (data == IntPtr.Zero)
+            IntPtr pContext = IntPtr.Zero;
+            IntPtr pKeyBlob = IntPtr.Zero;
+            pContext = (IntPtr)Crypt32.CertCreateCertificateContext(Crypt32.X509_ASN_ENCODING | Crypt32.PKCS_7_ASN_ENCODING, x509.GetRawCertData(), x509.GetRawCertData().Length);
+            if (pContext == IntPtr.Zero)
             {
                 LastErrorMessage = "CertCreateCertificateContext failed: " + Marshal.GetLastWin32Error();
             }
@@ -201,9 +201,9 @@ namespace com.DraneBex.XML.DSig
             }
             else
             {
-                IntPtr pPublicKeyInfo = ((CertificateContext)Marshal.PtrToStructure(data, typeof(CertificateContext))).pCertInfo;
+                IntPtr pCertInfo = ((CertificateContext)Marshal.PtrToStructure(pContext, typeof(CertificateContext))).pCertInfo;
                 // offsetof(CERT_INFO, SubjectPublicKeyInfo): 56 with 4-byte pointers, 96 with 8-byte ones.
-                IntPtr pSubjectPublicKeyInfo = pPublicKeyInfo + (IntPtr.Size == 8 ? 96 : 56);
+                IntPtr pSubjectPublicKeyInfo = pCertInfo + (IntPtr.Size == 8 ? 96 : 56);
                 IntPtr hKey = IntPtr.Zero;
                 if (!Crypt32.CryptImportPublicKeyInfo(hProv, Crypt32.X509_ASN_ENCODING, pSubjectPublicKeyInfo, ref hKey))
                 {
@@ -220,8 +220,8 @@ namespace com.DraneBex.XML.DSig
                     }
                     else
                     {
-                        pinfo = Marshal.AllocHGlobal((int)blobsize);
-                        if (!Crypt32.CryptExportKey(hKey, IntPtr.Zero, Crypt32.PUBLICKEYBLOB, 0, pinfo, ref blobsize))
+                        pKeyBlob = Marshal.AllocHGlobal((int)blobsize);
+                        if (!Crypt32.CryptExportKey(hKey, IntPtr.Zero, Crypt32.PUBLICKEYBLOB, 0, pKeyBlob, ref blobsize))
                         {
                             LastErrorMessage = "CryptExportKey failed: " + Marshal.GetLastWin32Error();
                         }
@@ -232,12 +232,12 @@ namespace com.DraneBex.XML.DSig
                             // The numbers are little-endian, while RSAParameters wants big-endian,
                             // hence the reversals.
                             byte[] exp = new byte[4];
-                            Marshal.Copy(pinfo + 16, exp, 0, 4);
+                            Marshal.Copy(pKeyBlob + 16, exp, 0, 4);
                             Array.Reverse(exp);
-                            int bitlen = Marshal.ReadInt32(pinfo, 12);
+                            int bitlen = Marshal.ReadInt32(pKeyBlob, 12);
                             // For a 2048-bit key, bitlen is 2048 and the modulus is 256 bytes.
                             byte[] mod = new byte[bitlen / 8];
-                            Marshal.Copy(pinfo + 20, mod, 0, bitlen / 8);
+                            Marshal.Copy(pKeyBlob + 20, mod, 0, bitlen / 8);
                             Array.Reverse(mod);
                             RSAParameters rsaparam; 
                             rsaparam = new RSAParameters();
@@ -250,12 +250,12 @@ namespace com.DraneBex.XML.DSig
 		}
 		}
             // Cleanup runs on every path; each handle is released only if it was obtained.
-            if (data != IntPtr.Zero)
-                Crypt32.CertFreeCertificateContext(data);
+            if (pContext != IntPtr.Zero)
+                Crypt32.CertFreeCertificateContext(pContext);
             if (hProv != IntPtr.Zero)
                 Crypt32.CryptReleaseContext(hProv, 0);
-            if (pinfo != IntPtr.Zero)
-                Marshal.FreeHGlobal(pinfo);
+            if (pKeyBlob != IntPtr.Zero)
+                Marshal.FreeHGlobal(pKeyBlob);
             return key;
         }
 	}
