@@ -207,8 +207,7 @@ namespace com.DraneBex.XML.DSig
                 return "";
             }
 
-            string signedXML = GetSignedXMLString();
-            return signedXML;
+            return GetSignedXMLString();
         }
 	}
 

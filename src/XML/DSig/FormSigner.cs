@@ -342,7 +342,6 @@ namespace com.DraneBex.XML.DSig
         {
             string provName="";
             uint dataSize = 0;
-            uint tmpDataSize = 0;
             bool gotProperty = Crypt32.CertGetCertificateContextProperty(pCertContext, 
                 CryptoAPIConstants.CERT_KEY_PROV_INFO_PROP_ID, 
                 IntPtr.Zero, ref dataSize);      
@@ -362,8 +361,6 @@ namespace com.DraneBex.XML.DSig
             }
             else if(dataSize!=0)
             {
-                // keep a copy of the data size required
-                tmpDataSize = dataSize;
                 // Allocate memory.
                 IntPtr pvData = Marshal.AllocHGlobal((int)dataSize);
                 // Call CertGetCertificateContextProperty a second time to 
@@ -645,7 +642,7 @@ namespace com.DraneBex.XML.DSig
                     this.Handle,
                     "Описание на сертификата",
                     0,
-                    new IntPtr(0));
+                    IntPtr.Zero);
             }
         }
     }

@@ -105,7 +105,7 @@ namespace com.DraneBex.XML.DSig
             int certContextPropertySize = 0;
             // The first call passes a null buffer so CryptoAPI only reports the size the
             // key-provider info needs in certContextPropertySize.
-            int getProperty = CAPIFunctions.CertGetCertificateContextProperty(pCertContext, CAPIFunctions.CERT_KEY_PROV_INFO_PROP_ID, (System.IntPtr)0, ref certContextPropertySize);
+            int getProperty = CAPIFunctions.CertGetCertificateContextProperty(pCertContext, CAPIFunctions.CERT_KEY_PROV_INFO_PROP_ID, IntPtr.Zero, ref certContextPropertySize);
             if (getProperty==0)
 			{
                 LastErrorMessage = "CertGetCertificateContextProperty failed - " + Marshal.GetLastWin32Error();
@@ -190,7 +190,7 @@ namespace com.DraneBex.XML.DSig
             IntPtr hProv = IntPtr.Zero;
             IntPtr pContext = IntPtr.Zero;
             IntPtr pKeyBlob = IntPtr.Zero;
-            pContext = (IntPtr)Crypt32.CertCreateCertificateContext(Crypt32.X509_ASN_ENCODING | Crypt32.PKCS_7_ASN_ENCODING, x509.GetRawCertData(), x509.GetRawCertData().Length);
+            pContext = Crypt32.CertCreateCertificateContext(Crypt32.X509_ASN_ENCODING | Crypt32.PKCS_7_ASN_ENCODING, x509.GetRawCertData(), x509.GetRawCertData().Length);
             if (pContext == IntPtr.Zero)
             {
                 LastErrorMessage = "CertCreateCertificateContext failed: " + Marshal.GetLastWin32Error();
